@@ -1,0 +1,31 @@
+using System.ComponentModel;
+using System.Configuration.Install;
+using System.ServiceProcess;
+
+namespace TorriTra
+{
+	[RunInstaller(true)]
+	public class ServiceInstaller1 : Installer
+	{
+		public ServiceInstaller1()//ctor
+		{
+			ServiceProcessInstaller processInstaller = new ServiceProcessInstaller();
+			ServiceInstaller serviceInstaller = new ServiceInstaller();
+
+			//set the privileges
+			processInstaller.Account = ServiceAccount.LocalSystem;
+			processInstaller.Username = null;
+			processInstaller.Password = null;
+
+			serviceInstaller.DisplayName = "TorriTra RDPGuard";
+			serviceInstaller.Description = "Monitors the EventLog to register RDP audit failures and block those IPs in the Windows Firewall";
+			serviceInstaller.StartType = ServiceStartMode.Automatic;
+			// The service name must match the name under which the service is installed and
+			// controlled.
+			serviceInstaller.ServiceName = "TorriTra RDPGuard";
+
+			this.Installers.Add(processInstaller);
+			this.Installers.Add(serviceInstaller);
+		}
+	}
+}
