@@ -51,18 +51,8 @@ namespace TorriTra.RDPGuard
 			// throw.
 			if (!filename.Substring(1, 2).Equals(@":\"))
 			{
-				string path = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetCallingAssembly().CodeBase);
-				if (path.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
-				{
-					// Drops "file:" plus one separator character, leaving a local path such as
-					// C:\dir.
-					path = path.Substring(6);
-				}
-				if (!path.EndsWith(@"\"))
-				{
-					path = path + @"\";
-				}
-				filename = path + filename;
+				string path = System.IO.Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetCallingAssembly().CodeBase).LocalPath);
+				filename = System.IO.Path.Combine(path, filename);
 			}
 			string constr = string.Format("Data Source={0};Version=3;", filename);
 			_conn = new SQLiteConnection(constr);
