@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.ServiceProcess;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace TorriTra.RDPGuard.Tests
@@ -75,7 +76,7 @@ namespace TorriTra.RDPGuard.Tests
             var service = new Service1();
             var flags = BindingFlags.Instance | BindingFlags.NonPublic;
             typeof(Service1).GetMethod("OnStart", flags).Invoke(service, new object[] { new string[0] });
-            typeof(Service1).GetMethod("OnStop", flags).Invoke(service, new object[0]);
+            Assert.True(Task.Run(() => typeof(Service1).GetMethod("OnStop", flags).Invoke(service, new object[0])).Wait(20000));
 
             var log = Host.Log();
             Assert.Equal("Start", log.First().Title);
