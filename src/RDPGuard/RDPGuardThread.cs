@@ -52,7 +52,7 @@ namespace TorriTra.RDPGuard
             // Reload makes settings edited while stopped take effect on each start.
             _settings.Reload();
             // An empty WhiteList yields one empty entry, not an empty array.
-            _settingsWhiteList = _settings.WhiteList.Split(new char[] { ',', ';' });
+            _settingsWhiteList = _settings.WhiteList.Split(new char[] { ',', ';' }).Select(s => s.Trim()).ToArray();
             
             SendLogDebug("Settings loaded", string.Format("HitCount: {0}, BlockDuration: {1}, RuleName: {2}, WhiteList: {3}",
                                 _settings.BlockHitCount, _settings.BlockSpanHours, _settings.FirewallRuleName,
