@@ -58,8 +58,7 @@ namespace TorriTra.RDPGuard
 			{
 				// An empty RemoteAddresses gives a list holding one empty string, not an empty
 				// list.
-				string[] tmp = _rule.RemoteAddresses.Split(new char[]{','});
-				return tmp.Select(b => b.Trim()).ToList();
+				return _rule.RemoteAddresses.Split(new char[]{','}).Select(b => b.Trim()).ToList();
 			}
 			// Each assignment replaces the whole address list on the rule; it does not merge with
 			// the old one.

@@ -191,7 +191,6 @@ namespace TorriTra.RDPGuard
 
 		private int ExecuteNonQuery(string cmdText, SQLiteParameter[] paras)
 		{
-			int result = -1;
 			using (SQLiteCommand cmd = _conn.CreateCommand())
 			{
 				cmd.CommandText = cmdText;
@@ -200,10 +199,8 @@ namespace TorriTra.RDPGuard
 					cmd.Parameters.AddRange(paras);
 				}
 
-				result = cmd.ExecuteNonQuery();
+				return cmd.ExecuteNonQuery();
 			}
-
-			return result;
 		}
 
 		private void CheckAndCreateTables()
@@ -228,7 +225,7 @@ namespace TorriTra.RDPGuard
 
 		private List<T> ExecuteSelect<T>(string tableName, string[] fields, string where, Func<SQLiteDataReader, T> converter)
 		{
-			return ExecuteSelect<T>(tableName, fields, where, (SQLiteParameter[])null, converter);
+			return ExecuteSelect<T>(tableName, fields, where, null, converter);
 		}
 
 		private List<T> ExecuteSelect<T>(string tableName, string[] fields, string where, SQLiteParameter[] paras, Func<SQLiteDataReader, T> converter)
