@@ -17,12 +17,12 @@ namespace TorriTra
 			processInstaller.Username = null;
 			processInstaller.Password = null;
 
-			serviceInstaller.DisplayName = "TorriTra RDPGuard";
-			serviceInstaller.Description = "Monitors the EventLog to register RDP audit failures and block those IPs in the Windows Firewall";
+			serviceInstaller.DisplayName = Service1.SERVICE_NAME;
+			serviceInstaller.Description = Service1.SERVICE_DESC;
 			serviceInstaller.StartType = ServiceStartMode.Automatic;
 			// The service name must match the name under which the service is installed and
 			// controlled.
-			serviceInstaller.ServiceName = "TorriTra RDPGuard";
+			serviceInstaller.ServiceName = Service1.SERVICE_NAME;
 
 			this.Installers.Add(processInstaller);
 			this.Installers.Add(serviceInstaller);
