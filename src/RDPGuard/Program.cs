@@ -83,13 +83,13 @@ namespace TorriTra.RDPGuard
                     using (var dao = new RDPGuardDao(appName + ".db3"))
                     {
                         var logList = dao.SelectRDPGuardLog(time);
-                        foreach (var log1 in logList)
+                        foreach (var entry in logList)
                         {
                             Console.WriteLine("[{0}] - {1}\r\nTitle:   {2}\r\nMessage: {3}\r\n",
-                                            log1.TimeStamp.ToString("yyyy-MM-dd HH:mm:ss"),
-                                            log1.Category,
-                                            log1.Title,
-                                            log1.Message);
+                                            entry.TimeStamp.ToString("yyyy-MM-dd HH:mm:ss"),
+                                            entry.Category,
+                                            entry.Title,
+                                            entry.Message);
                         }
                     }
                 }
